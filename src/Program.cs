@@ -134,11 +134,11 @@ internal static class Program
             psi.Arguments = args;
             psi.UseShellExecute = false;
             psi.CreateNoWindow = true;
-            psi.WorkingDirectory = baseDir;
+            psi.WorkingDirectory = runDir;
             try
             {
                 Environment.SetEnvironmentVariable("ZY_APP_EXE", exePath);
-                Environment.SetEnvironmentVariable("ZY_APP_ROOT", baseDir);
+                Environment.SetEnvironmentVariable("ZY_APP_ROOT", runDir);
             }
             catch { }
             Process.Start(psi);
