@@ -418,7 +418,7 @@ internal static class Program
             try { File.WriteAllText(exePath + UpdateMarkerSuffix, remoteVer, new UTF8Encoding(false)); }
             catch { /* 写不进去也不影响升级本身 */ }
 
-            return Write(statusPath, "updated|" + remoteVer + "|" + fi.Length);
+            return Write(statusPath, "updated|" + remoteVer + "|" + new FileInfo(exePath).Length);
         }
         catch (UnauthorizedAccessException e)
         {
