@@ -178,7 +178,7 @@ internal static class Program
         return external;
     }
 
-    // 把内嵌资源**原样**释放到 %LOCALAPPDATA%，不做任何解码
+    // 把内嵌资源原样释放到 %LOCALAPPDATA%，不做任何解码
     // 返回释放目录；失败返回 null
     private static string ExtractPayload()
     {
